@@ -1,0 +1,7 @@
+namespace Galvera
+{
+    public class UIHints
+    {
+        public const string Galvera = "GalveraAssetData";
+    }
+}

@@ -1,0 +1,56 @@
+using Galvera.Configuration;
+using EPiServer.Framework.Web.Resources;
+using EPiServer.Shell.Modules;
+using System.Collections.Generic;
+
+namespace Galvera
+{
+    public class GalveraModuleViewModel : ModuleViewModel
+    {
+        public GalveraModuleViewModel(ShellModule module, IClientResourceService clientResourceService, CompactViewOptions compactViewOptions, GalveraOptions galveraOptions)
+            : base(module, clientResourceService)
+        {
+            Options = compactViewOptions;
+            DisableGalveraAddAssetCommand = galveraOptions.DisableGalveraAddAssetCommand;
+
+            var assetTypes = compactViewOptions.AssetTypes;
+
+            var allTypes = new List<string>
+            {
+                "galvera.contenttypes.bynderassetdata"
+            };
+
+            if (assetTypes.Contains("image"))
+            {
+                allTypes.Add("episerver.core.imagedata");
+                allTypes.Add("galvera.contenttypes.bynderimageasset");
+            }
+
+            if (assetTypes.Contains("video"))
+            {
+                allTypes.Add("episerver.core.videodata");
+                allTypes.Add("galvera.contenttypes.byndervideoasset");
+            }
+
+            if (assetTypes.Contains("document"))
+            {
+                allTypes.Add("episerver.core.mediadata");
+                allTypes.Add("galvera.contenttypes.bynderdocumentasset");
+            }
+
+            if (assetTypes.Contains("audio"))
+            {
+                allTypes.Add("episerver.core.mediadata");
+                allTypes.Add("galvera.contenttypes.bynderaudioasset");
+            }
+
+            AvailableTypes = string.Join(",", allTypes);
+        }
+
+        public CompactViewOptions Options { get; set; }
+
+        public string AvailableTypes { get; set; }
+
+        public bool DisableGalveraAddAssetCommand { get; set; }
+    }
+}
