@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using Galvera.Api.Models;
 
 namespace Galvera.Persistent
 {
@@ -9,5 +10,6 @@ namespace Galvera.Persistent
         public string AccessToken { get; set; }
         public string RefreshToken { get; set; }
         public DateTime LastUpdatedUtc { get; set; }
+        public Token Token => string.IsNullOrEmpty(AccessToken) ? null : new Token { AccessToken = AccessToken, RefreshToken = RefreshToken };
     }
 }

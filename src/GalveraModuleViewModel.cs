@@ -17,31 +17,31 @@ namespace Galvera
 
             var allTypes = new List<string>
             {
-                "galvera.contenttypes.bynderassetdata"
+                "galvera.contenttypes.galveraassetdata"
             };
 
             if (assetTypes.Contains("image"))
             {
                 allTypes.Add("episerver.core.imagedata");
-                allTypes.Add("galvera.contenttypes.bynderimageasset");
+                allTypes.Add("galvera.contenttypes.galveraimageasset");
             }
 
             if (assetTypes.Contains("video"))
             {
                 allTypes.Add("episerver.core.videodata");
-                allTypes.Add("galvera.contenttypes.byndervideoasset");
+                allTypes.Add("galvera.contenttypes.galveravideoasset");
             }
 
             if (assetTypes.Contains("document"))
             {
                 allTypes.Add("episerver.core.mediadata");
-                allTypes.Add("galvera.contenttypes.bynderdocumentasset");
+                allTypes.Add("galvera.contenttypes.galveradocumentasset");
             }
 
             if (assetTypes.Contains("audio"))
             {
                 allTypes.Add("episerver.core.mediadata");
-                allTypes.Add("galvera.contenttypes.bynderaudioasset");
+                allTypes.Add("galvera.contenttypes.galveraaudioasset");
             }
 
             AvailableTypes = string.Join(",", allTypes);

@@ -80,6 +80,11 @@ namespace Galvera
                 }
                 var mediaData = _galveraContentFactory.Create(EntryPoint, identity, media);
 
+                if (galveraStorageData != null)
+                {
+                    mediaData.Name = galveraStorageData.Name;
+                }
+
                 if (galveraStorageData != null && !string.IsNullOrEmpty(galveraStorageData.ImageUrl))
                 {
                     ((IGalveraAsset)mediaData).ImageUrl = galveraStorageData.ImageUrl;

@@ -61,6 +61,7 @@ namespace Galvera
             long failedCount = 0, createCount = 0;
             
             var identities = IdentityMappingService.Service.List("galvera-assets-provider");
+            var clearedAssetIds = new HashSet<string>(); // an asset has an identity for each derivative: clear its old usages once
 
             foreach (var id in identities)
             {
@@ -73,12 +74,13 @@ namespace Galvera
 
                     var referenceInformations = ContentRepository.Service.GetReferencesToContent(id.ContentLink, true);
 
-                    var assetData = ContentRepository.Service.Get<GalveraAssetData>(id.ContentLink);
+                    var assetData = ContentRepository.Service.Get<IGalveraAsset>(id.ContentLink);
                     var assetId = assetData.AssetId;
                     
                     Logger.Debug("Galvera Usage Job - Asset ID " + assetId);
 
-                    await assetBankManager.DeleteUsageAsync(assetId, null).ConfigureAwait(false);
+                    if (clearedAssetIds.Add(assetId))
+                        await assetBankManager.DeleteUsageAsync(assetId, null).ConfigureAwait(false);
 
                     foreach (var referenceInformation in referenceInformations)
                     {

@@ -94,7 +94,7 @@ namespace Galvera.Sitemaps
                 }
             }
 
-            SitemapImageXmlGenerator.Service.Generate(entryInfos, fullRebuild: true, out var sitemapEntries);
+            SitemapImageXmlGenerator.Service.Generate(entryInfos, persistData: true, out var sitemapEntries);
             var failedString = string.Empty;
             if (failedcount > 0)
             {

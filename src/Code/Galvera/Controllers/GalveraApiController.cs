@@ -28,7 +28,7 @@ namespace Galvera.Api
         public async Task<ActionResult> GetExistingAsset(string contentLink)
         {
             var link = new ContentReference(contentLink);
-            var content = contentLoader.Get<GalveraAssetData>(link);
+            var content = contentLoader.Get<IGalveraAsset>(link);
 
             if (content == null)
                 return NotFound();

@@ -1,0 +1,9 @@
+using System;
+
+namespace Galvera
+{
+    public interface IGalveraContentTypeLookup
+    {
+        Type GetType(string assetType, string derivative);
+    }
+}
