@@ -16,7 +16,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.FileProviders;
 
-namespace GalveraApi
+namespace GalveraStandIn
 {
     public static class GalveraApiServer
     {

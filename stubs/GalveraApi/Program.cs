@@ -1,3 +1,3 @@
 // Starts the stand-in Galvera API service, e.g.:
 // dotnet run --project stubs/GalveraApi -- --urls http://localhost:5080 --Media example/media.json --Files example/files
-GalveraApi.GalveraApiServer.Create(args).Run();
+GalveraStandIn.GalveraApiServer.Create(args).Run();

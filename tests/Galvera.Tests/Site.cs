@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using EPiServer.ServiceLocation;
-using GalveraApi;
+using GalveraStandIn;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -24,6 +24,8 @@ namespace Galvera.Tests
     public sealed class Site : IAsyncDisposable
     {
         public const string Image = "epi.cms.identity://galvera-assets-provider/sunset/webimage";
+        // content links in the order the content file names the assets
+        public const string Sunset = "1__galvera-assets-provider", Intro = "2__galvera-assets-provider", SunsetMini = "3__galvera-assets-provider";
 
         public readonly string Folder = Directory.CreateTempSubdirectory("galvera").FullName;
         public WebApplication Galvera { get; private set; }
@@ -38,12 +40,13 @@ namespace Galvera.Tests
             var site = new Site { _settings = settings ?? new Dictionary<string, string>(), _configure = configure };
             File.WriteAllText(site.Path("content.json"), content ?? $$"""
                 [ { "id": 5, "name": "Home", "url": "/", "changedBy": "ed", "publishedBy": "pub", "references": [ "{{Image}}", 7 ] },
-                  { "id": 7, "name": "Teaser", "changedBy": "ed", "references": [ 8 ] },
+                  { "id": 7, "name": "Teaser", "changedBy": "ed", "publishedBy": "Ed", "references": [ 8 ] },
                   { "id": 8, "name": "Inner", "references": [ "epi.cms.identity://galvera-assets-provider/intro/VIDEO" ] },
-                  { "id": 9, "name": "About", "url": "/about/", "createdBy": "cre", "references": [ "{{Image}}" ] } ]
+                  { "id": 9, "name": "About", "url": "/about/", "createdBy": "cre", "references": [ "epi.cms.identity://galvera-assets-provider/sunset/mini" ] } ]
                 """);
             Directory.CreateDirectory(site.Path("files"));
             File.WriteAllText(site.Path("files/sunset.png"), "sunset bytes");
+            File.Copy(site.Path("files/sunset.png"), site.Path("files/original.png"));
             site.Galvera = GalveraApiServer.Create(["--urls", "http://127.0.0.1:0", "--Media", site.Path("media.json"), "--Files", site.Path("files")]);
             await site.Galvera.StartAsync();
             site.WriteMedia();
