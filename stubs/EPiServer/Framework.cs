@@ -402,9 +402,11 @@ namespace EPiServer.Shell.Modules
             new ModuleViewModel(this, clientResourceService);
     }
 
-    public class ModuleViewModel(ShellModule module, IClientResourceService clientResourceService)
+    public class ModuleViewModel
     {
-        public string ModuleName { get; } = module.Name;
+        public ModuleViewModel(ShellModule module, IClientResourceService clientResourceService) => ModuleName = module.Name;
+
+        public string ModuleName { get; }
     }
 }
 
