@@ -42,7 +42,6 @@ namespace EPiServer.DataAbstraction
     public class ContentType
     {
         public int ID { get; init; }
-        public string Name { get; init; }
         public Type ModelType { get; init; }
     }
 
@@ -56,7 +55,7 @@ namespace EPiServer.DataAbstraction
         private readonly ConcurrentDictionary<Type, ContentType> _types = new();
 
         public ContentType Load(Type modelType) =>
-            _types.GetOrAdd(modelType, t => new ContentType { ID = _types.Count + 1, Name = t.Name, ModelType = t });
+            _types.GetOrAdd(modelType, t => new ContentType { ID = _types.Count + 1, ModelType = t });
     }
 
     public class SoftLink
