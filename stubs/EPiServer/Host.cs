@@ -116,10 +116,6 @@ namespace EPiServer
 
         public ContentReference Save(IContent content, SaveAction action)
         {
-            if (content.ContentLink?.ProviderName != null)
-            {
-                return _providers.ProviderMap.GetProvider(content.ContentLink.ProviderName).Save(content, action);
-            }
             content.ContentLink ??= new ContentReference(_entries.Keys.DefaultIfEmpty(1).Max() + 1);
             var existing = Find(content.ContentLink);
             _entries[content.ContentLink.ID] = new Entry((ContentData)content, existing?.Url, existing?.Language ?? CultureInfo.InvariantCulture,
