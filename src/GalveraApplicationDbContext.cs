@@ -415,19 +415,19 @@ namespace Galvera.Persistent
                 return result;
             });
 
-            return columns["1"] == "AssetId" &&
-                   columns["2"] == "Derivative" &&
-                   columns["3"] == "ContentGuid" &&
-                   columns["4"] == "AssetType" &&
-                   columns["5"] == "Name" &&
-                   columns["6"] == "ImageUrl" &&
-                   columns["7"] == "Original" &&
-                   columns["8"] == "FileSize" &&
-                   columns["9"] == "VideoPreviewURLs" &&
-                   columns["10"] == "PropertyOptionsDictionary" &&
-                   columns["11"] == "TransformBaseUrl" &&
-                   columns["12"] == "Description" &&
-                   columns["13"] == "Tags";
+            return columns.GetValueOrDefault("1") == "AssetId" &&
+                   columns.GetValueOrDefault("2") == "Derivative" &&
+                   columns.GetValueOrDefault("3") == "ContentGuid" &&
+                   columns.GetValueOrDefault("4") == "AssetType" &&
+                   columns.GetValueOrDefault("5") == "Name" &&
+                   columns.GetValueOrDefault("6") == "ImageUrl" &&
+                   columns.GetValueOrDefault("7") == "Original" &&
+                   columns.GetValueOrDefault("8") == "FileSize" &&
+                   columns.GetValueOrDefault("9") == "VideoPreviewURLs" &&
+                   columns.GetValueOrDefault("10") == "PropertyOptionsDictionary" &&
+                   columns.GetValueOrDefault("11") == "TransformBaseUrl" &&
+                   columns.GetValueOrDefault("12") == "Description" &&
+                   columns.GetValueOrDefault("13") == "Tags";
         }
 
         public bool IsValidConfigurationTable()
@@ -470,10 +470,10 @@ namespace Galvera.Persistent
                 return result;
             });
 
-            return columns["1"] == "Id" &&
-                   columns["2"] == "AccessToken" &&
-                   columns["3"] == "RefreshToken" &&
-                   columns["4"] == "LastUpdated";
+            return columns.GetValueOrDefault("1") == "Id" &&
+                   columns.GetValueOrDefault("2") == "AccessToken" &&
+                   columns.GetValueOrDefault("3") == "RefreshToken" &&
+                   columns.GetValueOrDefault("4") == "LastUpdated";
         }
 
         private void ExecuteAssetNonQuery(string sqlCommand, GalveraStorageData asset)

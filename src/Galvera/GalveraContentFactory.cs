@@ -130,7 +130,7 @@ namespace Galvera
                 asset.ImageUrl = media.Thumbnails.Thul;
             }
             asset.VideoPreviewURLs = media.VideoPreviewURLs;
-            asset.RouteSegment = _urlSegmentGenerator.Create(asset.VideoPreviewURLs.FirstOrDefault(video => video.Contains("mp4")) ?? asset.VideoPreviewURLs.FirstOrDefault());
+            asset.RouteSegment = _urlSegmentGenerator.Create(asset.VideoPreviewURLs?.FirstOrDefault(video => video.Contains("mp4")) ?? asset.VideoPreviewURLs?.FirstOrDefault());
         }
 
         protected virtual void MapAudio(GalveraAudioAsset asset, Media media, string derivative)

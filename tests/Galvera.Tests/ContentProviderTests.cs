@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using EPiServer;
@@ -71,6 +72,8 @@ namespace Galvera.Tests
 
             Assert.Equal($"""<img src="{site.GalveraUrl}/files/sunset.png" alt="Sunset - webimage" class="image" />""", await Render(Site.Sunset));
             Assert.Contains($"""<video controls class="video"><source src="{site.GalveraUrl}/files/intro.mp4" type="video/mp4" />""", await Render(Site.Intro));
+            File.WriteAllText(site.Path("media.json"), File.ReadAllText(site.Path("media.json")).Replace("videoPreviewURLs", "none"));
+            Assert.Equal("""<video controls class="video"><source src="" type="video/mp4" /></video>""", await Render(resolver.GetOrCreate("intro", "poster").ContentLink.ToString()));
             Assert.StartsWith($"""<audio controls class="audio"><source src="{site.GalveraUrl}/files/jingle.mp3" """, await Render(resolver.GetOrCreate("jingle", "AUDIO").ContentLink.ToString()));
             Assert.Equal($"""<a href="{site.GalveraUrl}/files/brochure.pdf" class="document">Brochure - DOCUMENT</a>""", await Render(resolver.GetOrCreate("brochure", "DOCUMENT").ContentLink.ToString()));
 

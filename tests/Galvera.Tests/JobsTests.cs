@@ -59,6 +59,19 @@ namespace Galvera.Tests
         }
 
         [Fact]
+        public async Task Usages_and_sitemap_entries_through_blocks_used_in_each_other_are_found_once()
+        {
+            await using var site = await Site.StartAsync(content: $$"""
+                [ { "id": 5, "name": "Home", "url": "/", "references": [ 7 ] },
+                  { "id": 7, "name": "Teaser", "references": [ "{{Site.Image}}", 8 ] },
+                  { "id": 8, "name": "Inner", "references": [ 7 ] } ]
+                """);
+
+            Assert.StartsWith("Finished after updating: 1 assets and created 1 usages.", await Run(site, "Galvera Sync Assets Usage"));
+            Assert.Equal("Finished after adding: 1/1 entries to the sitemap. ", await Run(site, "Galvera Generate Sitemaps"));
+        }
+
+        [Fact]
         public async Task Sync_usage_is_not_done_for_Webdam()
         {
             await using var site = await Site.StartAsync(configure: services => services.Configure<GalveraOptions>(o => o.UseWebdam()));

@@ -36,6 +36,7 @@ namespace Galvera.Tests
             await using var site = await Site.StartAsync(settings: new Dictionary<string, string> { ["Galvera:AutomaticMigration"] = "false" });
 
             Assert.Empty(site.Rows(Tables));
+            Assert.False(site.Get<GalveraApplicationDbContext>().IsValidStorageDatasTable());
             Assert.NotNull(site.Get<IContentProviderManager>().ProviderMap.GetProvider(GalveraContentProvider.Key));
         }
 
@@ -43,7 +44,7 @@ namespace Galvera.Tests
         public async Task Start_creates_again_a_table_whose_layout_is_rejected()
         {
             await using var site = await Site.StartAsync();
-            site.Rows("DROP TABLE GalveraConfiguration; CREATE TABLE GalveraConfiguration (Id int, Token text)");
+            site.Rows("DROP TABLE GalveraConfiguration; CREATE TABLE GalveraConfiguration (Id int, AccessToken text, RefreshToken text)");
             Assert.False(site.Get<GalveraApplicationDbContext>().IsValidConfigurationTable());
 
             site.Restart();

@@ -127,9 +127,15 @@ namespace Galvera
             return $"Finished after updating: {count} assets and created {createCount} usages. {failedString}";
         }
 
-        private void GetBlockAssetUsages(string assetId, ContentReference contentReference, ref List<GalveraAssetUsageReference> usages)
+        private void GetBlockAssetUsages(string assetId, ContentReference contentReference, ref List<GalveraAssetUsageReference> usages, ISet<ContentReference> blockPath = null)
         {
             if (!ContentRepository.Service.TryGet(contentReference, out BlockData _))
+            {
+                return;
+            }
+
+            // blocks that are used in each other: a block already on the path followed here is not followed again
+            if (!(blockPath ??= new HashSet<ContentReference>()).Add(contentReference))
             {
                 return;
             }
@@ -140,7 +146,7 @@ namespace Galvera
                 var url = UrlResolver.Service.GetUrl(referenceInformation.OwnerID, referenceInformation.OwnerLanguage.Name);
                 if (url == null)
                 {
-                    GetBlockAssetUsages(assetId, referenceInformation.OwnerID, ref usages);
+                    GetBlockAssetUsages(assetId, referenceInformation.OwnerID, ref usages, blockPath);
                     continue;
                 }
 
@@ -151,6 +157,8 @@ namespace Galvera
                     Url =url
                 });
             }
+
+            blockPath.Remove(contentReference);
         }
 
        

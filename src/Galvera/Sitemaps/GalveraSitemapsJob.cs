@@ -104,9 +104,15 @@ namespace Galvera.Sitemaps
             return $"Finished after adding: {sitemapEntries}/{count} entries to the sitemap. {failedString}";
         }
 
-        private void GetBlockAssetUsages(IGalveraAsset assetData, ContentReference contentReference, ref List<SitemapEntryInfo> usages)
+        private void GetBlockAssetUsages(IGalveraAsset assetData, ContentReference contentReference, ref List<SitemapEntryInfo> usages, ISet<ContentReference> blockPath = null)
         {
             if (!ContentRepository.Service.TryGet(contentReference, out BlockData _))
+            {
+                return;
+            }
+
+            // blocks that are used in each other: a block already on the path followed here is not followed again
+            if (!(blockPath ??= new HashSet<ContentReference>()).Add(contentReference))
             {
                 return;
             }
@@ -117,7 +123,7 @@ namespace Galvera.Sitemaps
                 var url = UrlResolver.Service.GetUrl(referenceInformation.OwnerID, referenceInformation.OwnerLanguage.Name);
                 if (url == null)
                 {
-                    GetBlockAssetUsages(assetData, referenceInformation.OwnerID, ref usages);
+                    GetBlockAssetUsages(assetData, referenceInformation.OwnerID, ref usages, blockPath);
                     continue;
                 }
                 usages.Add(new SitemapEntryInfo
@@ -126,6 +132,8 @@ namespace Galvera.Sitemaps
                     ContentReference = referenceInformation.OwnerID
                 });
             }
+
+            blockPath.Remove(contentReference);
         }
     }
 

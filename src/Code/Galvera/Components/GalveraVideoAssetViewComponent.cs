@@ -13,7 +13,7 @@ namespace Galvera.Components
 	{
 		protected override IViewComponentResult InvokeComponent(GalveraVideoAsset currentContent)
 		{
-			var mp4VideoUrl = currentContent.VideoPreviewURLs.FirstOrDefault(url => url.Contains("mp4"));
+			var mp4VideoUrl = currentContent.VideoPreviewURLs?.FirstOrDefault(url => url.Contains("mp4"));
 
 			var htmlContent = new HtmlContentBuilder()
 				.AppendHtml("<video controls class=\"video\">")
