@@ -16,9 +16,9 @@ namespace Galvera.Persistent
         private readonly IDatabaseExecutor _executor;
         private static readonly ILogger Logger = LogManager.GetLogger();
 
-        public GalveraApplicationDbContext(IDatabaseExecutor handler)
+        public GalveraApplicationDbContext(IDatabaseExecutor executor)
         {
-            _executor = handler;
+            _executor = executor;
         }
 
         public static GalveraApplicationDbContext GetWorker()

@@ -39,7 +39,7 @@ namespace Galvera.Sitemaps
         public override string Execute()
         {
             long count = 0;
-            long failedcount = 0;
+            long failedCount = 0;
 
             var identities = IdentityMappingService.Service.List("galvera-assets-provider");
             var entryInfos = new List<SitemapEntryInfo>();
@@ -49,7 +49,7 @@ namespace Galvera.Sitemaps
                 {
                     if (_stopSignaled)
                     {
-                        return $"Job was stopped after updating: {count} assets with usages. Failed: {failedcount}";
+                        return $"Job was stopped after updating: {count} assets with usages. Failed: {failedCount}";
                     }
 
                     var referenceInformations = ContentRepository.Service.GetReferencesToContent(id.ContentLink, true);
@@ -89,16 +89,16 @@ namespace Galvera.Sitemaps
                 }
                 catch (Exception e)
                 {
-                    failedcount++;
+                    failedCount++;
                     Logger.Error("Galvera sitemap Job Failed", e);
                 }
             }
 
             SitemapImageXmlGenerator.Service.Generate(entryInfos, persistData: true, out var sitemapEntries);
             var failedString = string.Empty;
-            if (failedcount > 0)
+            if (failedCount > 0)
             {
-                failedString = $"{failedcount} failed, see log for details.";
+                failedString = $"{failedCount} failed, see log for details.";
             }
 
             return $"Finished after adding: {sitemapEntries}/{count} entries to the sitemap. {failedString}";

@@ -10,9 +10,8 @@ namespace Galvera.Sitemaps
         private static readonly ILogger Logger = LogManager.GetLogger();
         private readonly IDatabaseExecutor _executor;
 
-        public SitemapsSqlCreateTableCommand(
-            IDatabaseExecutor executor) =>
-        (_executor) = (executor);
+        public SitemapsSqlCreateTableCommand(IDatabaseExecutor executor) =>
+            _executor = executor;
 
         public void Execute()
         {
