@@ -56,19 +56,19 @@ namespace Galvera
 
             switch (content)
             {
-                case GalveraImageAsset _:
-                    MapImage((GalveraImageAsset)content, media, identity.Derivative);
+                case GalveraImageAsset image:
+                    MapImage(image, media, identity.Derivative);
                     break;
-                case GalveraVideoAsset _:
-                    MapVideo((GalveraVideoAsset)content, media, identity.Derivative);
+                case GalveraVideoAsset video:
+                    MapVideo(video, media, identity.Derivative);
                     break;
-                case GalveraAudioAsset _:
-                    MapAudio((GalveraAudioAsset)content, media, identity.Derivative);
+                case GalveraAudioAsset audio:
+                    MapAudio(audio, media, identity.Derivative);
                     break;
-                case GalveraDocumentAsset _:
-                    MapDocument((GalveraDocumentAsset)content, media, identity.Derivative);
+                case GalveraDocumentAsset document:
+                    MapDocument(document, media, identity.Derivative);
                     break;
-            };
+            }
 
             content.ContentLink = identity.ContentLink;
             content.ContentGuid = identity.ContentGuid;

@@ -100,8 +100,7 @@ namespace Galvera
 
             if (!result)
             {
-                var log = Logger;
-                log.Warning($"Failed to get notification users for content id: {contentLink?.ID}.");
+                Logger.Warning($"Failed to get notification users for content id: {contentLink?.ID}.");
             }
 
             return result;

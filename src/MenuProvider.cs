@@ -14,12 +14,10 @@ namespace Galvera
                 AuthorizationPolicy = "galvera:admin"
             };
             
-            var menuItems = new List<MenuItem>
+            return new List<MenuItem>
             {
                 settings
             };
-
-            return menuItems;
         }
     }
 }

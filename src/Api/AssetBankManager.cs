@@ -27,8 +27,7 @@ namespace Galvera.Api
                 Query = query
             };
 
-            var task = requestSender.SendRequestAsync<Status>(request);
-            return await task.ConfigureAwait(false);
+            return await requestSender.SendRequestAsync<Status>(request).ConfigureAwait(false);
         }
 
         public async Task<IEnumerable<Usage>> GetUsageAsync(string assetId, string uri = null)
@@ -47,9 +46,7 @@ namespace Galvera.Api
                 Query = query
             };
 
-            var task = requestSender.SendRequestAsync(request);
-
-            return await task.ConfigureAwait(false);
+            return await requestSender.SendRequestAsync(request).ConfigureAwait(false);
         }
 
         public async Task<Status> DeleteUsageAsync(string assetId, string uri = null)
@@ -67,9 +64,7 @@ namespace Galvera.Api
                 Query = query
             };
 
-            var task = requestSender.SendRequestAsync<Status>(request);
-
-            return await task.ConfigureAwait(false);
+            return await requestSender.SendRequestAsync<Status>(request).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -85,9 +80,7 @@ namespace Galvera.Api
                 HttpMethod = HttpMethod.Get
             };
 
-            var task = requestSender.SendRequestAsync(request);
-
-            return await task.ConfigureAwait(false);
+            return await requestSender.SendRequestAsync(request).ConfigureAwait(false);
         }
     }
 }

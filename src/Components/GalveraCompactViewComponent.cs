@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Galvera.Configuration;
 using EPiServer.ServiceLocation;
 using EPiServer.Shell.ViewComposition;
@@ -25,7 +24,7 @@ namespace Galvera.Components
 
 			var allowedDerivativesString = InjectedGalveraOptions.Service.Value.AllowedDerivatives;
 			if (!string.IsNullOrEmpty(allowedDerivativesString))
-				Settings["AllowedDerivatives"] = allowedDerivativesString.Split(',').ToArray();
+				Settings["AllowedDerivatives"] = allowedDerivativesString.Split(',');
 		}
 	}
 }
