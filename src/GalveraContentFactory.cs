@@ -112,7 +112,7 @@ namespace Galvera
 
         protected virtual void MapImage(GalveraImageAsset asset, Media media, string derivative)
         {
-            if (derivative.Equals("original", StringComparison.InvariantCultureIgnoreCase))
+            if (derivative.Equals(DefaultDerivatives.Original, StringComparison.InvariantCultureIgnoreCase))
             {
                 asset.ImageUrl = media.Original;
             }

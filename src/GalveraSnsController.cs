@@ -142,12 +142,12 @@ namespace Galvera
                     storageData.Tags = string.Join("~~", galveraMedia.Tags);
                 }
 
-                if (storageData.AssetType == "video")
+                if (storageData.AssetType == DefaultAssetTypes.Video)
                 {
                     storageData.ImageUrl = galveraMedia.Thumbnails.Thul;
                 }
                 
-                if (storageData.AssetType == "image")
+                if (storageData.AssetType == DefaultAssetTypes.Image)
                 {
                     string imgUrl = galveraMedia.Thumbnails.GetImageUrl(storageData.Derivative);
                     if (!string.IsNullOrEmpty(imgUrl))
@@ -168,7 +168,7 @@ namespace Galvera
             Logger.Debug($"Galvera SNS - asset: {mediaId} is deleted/archived.");
 
             var identityList = new List<string>();
-            if (galveraMedia.Type.Equals("image", StringComparison.InvariantCultureIgnoreCase))
+            if (galveraMedia.Type.Equals(DefaultAssetTypes.Image, StringComparison.InvariantCultureIgnoreCase))
             {
                 identityList.Add(DefaultDerivatives.WebImage);
                 identityList.Add(DefaultDerivatives.Thumbnail);

@@ -66,12 +66,12 @@ namespace Galvera
                             storageData.Tags = string.Join("~~", media.Tags);
                         }
 
-                        if (storageData.AssetType == "video")
+                        if (storageData.AssetType == DefaultAssetTypes.Video)
                         {
                             storageData.ImageUrl = media.Thumbnails.Thul;
                         }
                         
-                        if (storageData.AssetType == "image")
+                        if (storageData.AssetType == DefaultAssetTypes.Image)
                         {
                             string imgUrl = media.Thumbnails.GetImageUrl(storageData.Derivative);
                             if (!string.IsNullOrEmpty(imgUrl))

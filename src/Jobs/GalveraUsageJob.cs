@@ -60,7 +60,7 @@ namespace Galvera
             long count = 0;
             long failedCount = 0, createCount = 0;
             
-            var identities = IdentityMappingService.Service.List("galvera-assets-provider");
+            var identities = IdentityMappingService.Service.List(GalveraContentProvider.Key);
             var clearedAssetIds = new HashSet<string>(); // an asset has an identity for each derivative: clear its old usages once
 
             foreach (var id in identities)

@@ -41,7 +41,7 @@ namespace Galvera.Sitemaps
             long count = 0;
             long failedCount = 0;
 
-            var identities = IdentityMappingService.Service.List("galvera-assets-provider");
+            var identities = IdentityMappingService.Service.List(GalveraContentProvider.Key);
             var entryInfos = new List<SitemapEntryInfo>();
             foreach (var id in identities)
             {

@@ -57,7 +57,7 @@ namespace Galvera.Sitemaps
                     }
                     else
                     {
-                        Logger.Error("Galvera Sitemaps - too many entries. Max allowed is 50000.");
+                        Logger.Error($"Galvera Sitemaps - too many entries. Max allowed is {MaxSitemapEntryCount}.");
                     }
                 }
 
